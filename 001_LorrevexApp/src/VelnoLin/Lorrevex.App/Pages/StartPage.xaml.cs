@@ -1,0 +1,10 @@
+using Microsoft.UI.Xaml.Controls;
+
+namespace Lorrevex.App.Pages;
+
+public sealed partial class StartPage : Page, System.ComponentModel.INotifyPropertyChanged
+{
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+    private sealed partial record LanguageOption;
+}

@@ -1,0 +1,8 @@
+namespace Lorrevex.Domain.Enums;
+
+public enum AppEnvironment
+{
+    Local,
+    Dev,
+    Prod
+}

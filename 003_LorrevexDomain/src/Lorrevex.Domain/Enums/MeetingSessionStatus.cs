@@ -1,0 +1,10 @@
+namespace Lorrevex.Domain.Enums;
+
+public enum MeetingSessionStatus
+{
+    Draft,
+    Active,
+    Completed,
+    Failed,
+    Cancelled
+}

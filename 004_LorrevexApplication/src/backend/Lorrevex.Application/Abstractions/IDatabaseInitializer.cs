@@ -1,0 +1,6 @@
+namespace Lorrevex.Application.Abstractions;
+
+public interface IDatabaseInitializer
+{
+    ValueTask InitializeAsync(CancellationToken cancellationToken = default);
+}

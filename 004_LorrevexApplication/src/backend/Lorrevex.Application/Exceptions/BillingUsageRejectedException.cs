@@ -1,0 +1,3 @@
+namespace Lorrevex.Application.Exceptions;
+
+public sealed class BillingUsageRejectedException(string reason) : InvalidOperationException(reason);
