@@ -19,10 +19,10 @@ internal sealed class FoundationBillingService : IBillingService
         IReadOnlyCollection<BillingUsageEventInput> events,
         CancellationToken cancellationToken = default)
         => Task.FromResult(new BillingUsageEventsResult(
-            AcceptedCount: events.Count,
-            RejectedCount: 0,
+            AcceptedEvents: events.Count,
+            DuplicateEvents: 0,
             RejectedEvents: [],
-            CheckedAtUtc: DateTimeOffset.UtcNow,
+            ServerTime: DateTimeOffset.UtcNow,
             Subscription: new BillingSubscriptionSummary("active", "foundation-placeholder"),
             Usage: new BillingUsageSummary(0, false)));
 }
@@ -43,7 +43,7 @@ internal sealed class FoundationMeetingSessionService : IMeetingSessionService
             TranslationLanguage = runtimeConfig.TranslationLanguage,
             TranslationEnabled = runtimeConfig.TranslationEnabled,
             RuntimeConfig = runtimeConfig,
-            Status = MeetingSessionStatus.Starting,
+            Status = MeetingSessionStatus.Active,
             StartedAtUtc = DateTimeOffset.UtcNow
         });
 
