@@ -774,9 +774,14 @@ internal sealed class DesktopSessionOrchestrator : ISessionOrchestrator, IAsyncD
         var state = CurrentState;
         try
         {
-            await SaveDraftAsync(state, cancellationToken);
-            var session = state.Session! with { DurationSeconds = (int)state.Elapsed.TotalSeconds };
-            await SaveSessionAsync(session, cancellationToken);
+            try
+            {
+                await SaveSessionAsync(state.Session! with { DurationSeconds = (int)state.Elapsed.TotalSeconds }, cancellationToken);
+            }
+            finally
+            {
+                await SaveDraftAsync(CurrentState, cancellationToken);
+            }
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
