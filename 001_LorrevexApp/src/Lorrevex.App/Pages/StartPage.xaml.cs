@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Linq;
 using Microsoft.UI;
-using Microsoft.UI.ViewManagement;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -13,7 +12,6 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.Web.WebView2.Core;
 using Lorrevex.App.Services;
 using Lorrevex.App.Diagnostics;
-using Lorrevex.App.Runtime;
 using Lorrevex.Application.Abstractions;
 using Lorrevex.Domain.Enums;
 using Lorrevex.Domain.Models;
@@ -62,7 +60,7 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
     private BillingSummary _billingSummary;
     private SessionOrchestratorState _state;
     private SessionRuntimeConfig _pendingRuntimeConfig;
-    private readonly DispatcherQueueTimer _liveOutputRefreshTimer;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _liveOutputRefreshTimer;
     private double _systemAudioLevel;
     private double _microphoneAudioLevel;
 

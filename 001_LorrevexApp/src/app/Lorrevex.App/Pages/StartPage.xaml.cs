@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Lorrevex.Application.Services;
 using Lorrevex.Application.Abstractions;
 using Lorrevex.Domain.Models;
-using Lorrevex.Domain.Runtime;
 
 namespace Lorrevex.App.Pages;
 

@@ -17,7 +17,6 @@ using Lorrevex.App.Diagnostics;
 using Lorrevex.App.Services;
 using Lorrevex.Domain.Models;
 using Lorrevex.Domain.Enums;
-using DomainSessionSummary = Lorrevex.Domain.Models.SessionSummary;
 using Windows.Storage.Pickers;
 using Windows.Storage;
 

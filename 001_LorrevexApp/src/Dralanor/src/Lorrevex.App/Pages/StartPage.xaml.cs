@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Lorrevex.App.Services;
-using Lorrevex.Infrastructure.Audio;
 using Lorrevex.Domain.Models;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;

@@ -4,9 +4,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Lorrevex.App.Services;
-using Lorrevex.App.Views;
-using Lorrevex.Application.Authentication;
-using Lorrevex.Application.Options;
 using Lorrevex.Domain.Enums;
 using Lorrevex.Domain.Models;
 

@@ -39,7 +39,7 @@ public sealed class AppUpdateService
         try
         {
             _availableUpdate = await _updateManager.CheckForUpdatesAsync().WaitAsync(cancellationToken);
-            return SetStatus(_availableUpdate == null ? AppUpdateStatus.UpToDate : AppUpdateStatus.UpdateAvailable);
+            return SetStatus(_availableUpdate == null ? AppUpdateStatus.NoUpdate : AppUpdateStatus.UpdateAvailable);
         }
         catch
         {
