@@ -39,7 +39,7 @@ public static class Program
             var context = new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread());
             SynchronizationContext.SetSynchronizationContext(context);
 
-            _ = new App(activationUri);
+            new App(activationUri);
         });
     }
 }

@@ -443,7 +443,7 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
         {
             StartupTrace.Write("StartListeningButton_Click invoking StopAsync from primary button.");
             await _sessionOrchestrator.StopAsync();
-            await PromptToSaveRecordingIfNeededAsync();
+            await ShowRecordingSavedDialogAsync();
             return;
         }
 

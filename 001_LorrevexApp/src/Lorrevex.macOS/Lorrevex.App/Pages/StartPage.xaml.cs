@@ -10,7 +10,6 @@ namespace Lorrevex.App.Pages
     /// </summary>
     public sealed partial class StartPage : Page
     {
-        private ContentDialog SessionStartChoiceDialog;
         private ContentDialog SaveAudioDialog;
         private TextBlock SaveAudioBodyTextBlock;
         private TextBlock SaveAudioHintTextBlock;
@@ -59,15 +58,9 @@ namespace Lorrevex.App.Pages
         private TextBlock ErrorTextBlock;
 
         private Button StartListeningButton;
-        private Button MicrophoneButton;
-        private Button NewSessionButton;
-        private Button FocusModeButton;
         private TextBlock FocusModeButtonTextBlock;
         private TextBlock AudioSourceTextBlock;
 
-        private Border MicrophoneLevelOne;
-        private Border MicrophoneLevelTwo;
-        private Border MicrophoneLevelThree;
 
         private SolidColorBrush PrimaryActionHoverBrush;
         private SolidColorBrush PrimaryActionPressedBrush;
@@ -75,9 +68,6 @@ namespace Lorrevex.App.Pages
         private SolidColorBrush PrimaryActionPressedForegroundBrush;
         private TextBlock StartListeningTextBlock;
 
-        private Border SystemLevelOne;
-        private Border SystemLevelTwo;
-        private Border SystemLevelThree;
 
         private void InitializeBoundLayout()
         {

@@ -4,7 +4,4 @@ namespace Lorrevex.App.Pages;
 
 public sealed partial class StartPage : Page, System.ComponentModel.INotifyPropertyChanged
 {
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
-
-    private sealed partial record LanguageOption;
 }

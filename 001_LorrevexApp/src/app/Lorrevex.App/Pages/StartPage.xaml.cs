@@ -506,9 +506,9 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
         return new StartAccessBlockedCopy(
             Title: "Session cannot start",
-            Message: message,
+            Body: message,
             Detail: "Renew your plan, add transcription minutes, or contact support if this looks wrong.",
-            CloseButton: "OK");
+            CloseButtonText: "OK");
     }
 
     private static StartAccessBlockedCopy BuildRussianStartAccessBlockedCopy(StartAccessIssue issue)
@@ -524,9 +524,9 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
         return new StartAccessBlockedCopy(
             Title: "Сессию нельзя запустить",
-            Message: message,
+            Body: message,
             Detail: "Продлите тариф, добавьте минуты транскрипции или обратитесь в поддержку, если это ошибка.",
-            CloseButton: "OK");
+            CloseButtonText: "OK");
     }
 
     private static StartAccessBlockedCopy BuildGermanStartAccessBlockedCopy(StartAccessIssue issue)
@@ -542,9 +542,9 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
         return new StartAccessBlockedCopy(
             Title: "Sitzung kann nicht gestartet werden",
-            Message: message,
+            Body: message,
             Detail: "Verlängern Sie Ihren Tarif, fügen Sie Transkriptionsminuten hinzu oder kontaktieren Sie den Support, falls dies nicht stimmt.",
-            CloseButton: "OK");
+            CloseButtonText: "OK");
     }
 
     private static StartAccessBlockedCopy BuildSpanishStartAccessBlockedCopy(StartAccessIssue issue)
@@ -560,9 +560,9 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
         return new StartAccessBlockedCopy(
             Title: "No se puede iniciar la sesión",
-            Message: message,
+            Body: message,
             Detail: "Renueva tu plan, añade minutos de transcripción o contacta con soporte si esto parece incorrecto.",
-            CloseButton: "Aceptar");
+            CloseButtonText: "Aceptar");
     }
 
     private static StartAccessBlockedCopy BuildFrenchStartAccessBlockedCopy(StartAccessIssue issue)
@@ -578,9 +578,9 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
         return new StartAccessBlockedCopy(
             Title: "Impossible de lancer la session",
-            Message: message,
+            Body: message,
             Detail: "Renouvelez votre offre, ajoutez des minutes de transcription ou contactez le support si cela semble incorrect.",
-            CloseButton: "OK");
+            CloseButtonText: "OK");
     }
 
     private static void EnqueueOnUiThread(Action action)

@@ -35,7 +35,7 @@ public sealed partial class StartPage : Page
     {
         StartupTrace.Write($"SummarizeButton_Click entered. CanUseDraftActions={CanUseDraftActions}, HasSession={_state.Session is not null}.");
         await GenerateAndShowDraftAsync(T("Summarize"), async session =>
-            (await _summaryGenerationService.GenerateAndSaveSummaryAsync(session, new Lorrevex.Application.Models.SummaryGenerationContext()))
+            (await _summaryGenerationService.GenerateAndSaveSummaryAsync(session, new Lorrevex.Application.Models.SummaryGenerationContext(Lorrevex.Application.Models.SummaryGenerationOrigin.LiveSession)))
             .SummaryText ?? string.Empty);
     }
 
@@ -149,7 +149,7 @@ public sealed partial class StartPage : Page
         if (!CanUseDraftActions || _state.Session is null)
         {
             StartupTrace.Write($"{title} generation ignored because the session is active, busy, or empty.");
-            await ShowDraftErrorDialogAsync(title, T("SummaryUnavailable"));
+            await ShowErrorSummaryAsync(title, T("SummaryUnavailable"));
             return;
         }
 
@@ -161,21 +161,21 @@ public sealed partial class StartPage : Page
             var result = await generateAsync(_state.Session);
             _localActionStatus = title;
             NotifyPresentationChanged();
-            await ShowGeneratedTextDialogAsync(title, result);
+            await ShowLogDetailDialogAsync(title, result, string.Empty);
         }
         catch (Lorrevex.Application.Exceptions.SummaryPersistenceException exception)
         {
             StartupTrace.Write($"{title} was generated but could not be persisted: {exception.InnerException}");
             _localActionStatus = T("SummaryNotSaved");
             NotifyPresentationChanged();
-            await ShowGeneratedTextDialogAsync(title, exception.SummaryText, T("SummaryNotSaved"));
+            await ShowLogDetailDialogAsync(title, exception.SummaryText, T("SummaryNotSaved"));
         }
         catch (Exception exception)
         {
             StartupTrace.Write($"{title} generation failed: {exception}");
             _localActionStatus = F("ActionFailed", title, Lorrevex.App.Services.UserErrorText.From(exception));
             NotifyPresentationChanged();
-            await ShowDraftErrorDialogAsync(title, _localActionStatus);
+            await ShowErrorSummaryAsync(title, _localActionStatus);
         }
         finally
         {
@@ -347,7 +347,7 @@ public sealed partial class StartPage : Page
         }
         catch
         {
-            return new StartAccessCheckResult(false, StartAccessIssue.CannotVerifyBilling);
+            return new StartAccessCheckResult(false, StartAccessIssue.CannotVerifyBilling, _billingSummary);
         }
         finally
         {
@@ -450,7 +450,7 @@ public sealed partial class StartPage : Page
             }
 
             NotifyPresentationChanged();
-            _ = PromptToSaveRecordingIfNeededAsync();
+            _ = ShowRecordingSavedDialogAsync();
         });
     }
 

@@ -53,6 +53,16 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
     private sealed record LiveOutputRow(Grid Root, TextBlock Timestamp, TextBlock Body);
 
+    private enum StartAccessIssue
+    {
+        None,
+        SubscriptionExpired,
+        PaymentRequired,
+        NoMinutesRemaining,
+        TranscriptionUnavailable,
+        CannotVerifyBilling
+    }
+
     private sealed record StartAccessCheckResult(
         bool CanStart,
         StartAccessIssue Issue,

@@ -56,6 +56,28 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
     }
 
     /// <summary>
+    /// Starts listening after the settings overlay; with a session on screen, asks first whether to
+    /// start a new one or continue it.
+    /// </summary>
+    private async Task StartListeningFromMainPageAsync()
+    {
+        var continueCurrentSession = false;
+        if (CanContinueCurrentSession)
+        {
+            SessionStartChoiceDialog.XamlRoot = XamlRoot;
+            var choice = await SessionStartChoiceDialog.ShowAsync();
+            if (choice == ContentDialogResult.None)
+            {
+                return;
+            }
+
+            continueCurrentSession = choice == ContentDialogResult.Secondary;
+        }
+
+        await StartListeningAsync(continueCurrentSession);
+    }
+
+    /// <summary>
     /// Shows the post-recording save dialog for the current recording unless one is already
     /// open or this recording was already acted on (so an explicit command or an earlier
     /// prompt never produces duplicate dialogs for the same file).
