@@ -365,6 +365,7 @@ internal sealed class DesktopSessionOrchestrator : ISessionOrchestrator, IAsyncD
         _audioPump = Task.Run(() => PumpAudioAsync(audioChannel.Reader));
         await _audioCaptureService.StartAsync(runtimeConfig, cancellationToken);
 
+        await SaveDraftAsync(CurrentState, cancellationToken);
         var now = DateTimeOffset.UtcNow;
         _billedUntilUtc = now;
         _usageSliceIndex = 0;
@@ -396,8 +397,6 @@ internal sealed class DesktopSessionOrchestrator : ISessionOrchestrator, IAsyncD
             RunEveryAsync(_timing.PeriodicAutosaveInterval, AutosaveAsync, token),
             RunEveryAsync(_timing.BillingHeartbeatInterval, BillingHeartbeatAsync, token),
             RunEveryAsync(_timing.TranslationPingInterval, PingTranslationAsync, token));
-
-        await SaveDraftAsync(CurrentState, cancellationToken);
     }
 
     private async Task StopCoreAsync()
