@@ -4,6 +4,7 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using System;
 using System.ComponentModel;
@@ -185,25 +186,25 @@ public sealed partial class MainWindow : Window
 
     private void CopyMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        if (Content is FrameworkElement root)
+        if (Content is FrameworkElement root && FocusManager.GetFocusedElement(root.XamlRoot) is TextBox textBox)
         {
-            _ = root.XamlRoot;
+            textBox.CopySelectionToClipboard();
         }
     }
 
     private void PasteMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        if (Content is FrameworkElement root)
+        if (Content is FrameworkElement root && FocusManager.GetFocusedElement(root.XamlRoot) is TextBox textBox)
         {
-            _ = root.XamlRoot;
+            textBox.PasteFromClipboard();
         }
     }
 
     private void SelectAllMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        if (Content is FrameworkElement root)
+        if (Content is FrameworkElement root && FocusManager.GetFocusedElement(root.XamlRoot) is TextBox textBox)
         {
-            _ = root.XamlRoot;
+            textBox.SelectAll();
         }
     }
 

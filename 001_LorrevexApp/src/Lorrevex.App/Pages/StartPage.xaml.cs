@@ -391,7 +391,8 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
                 return T("Working");
             }
 
-            return _state.IsActive ? F("ListeningNow", FormatElapsed(_state.Elapsed)) : T("ReadyToListen");
+            return _state.IsActive ? F("ListeningNow", FormatElapsed(_state.Elapsed))
+                : string.IsNullOrWhiteSpace(_localActionStatus) ? T("ReadyToListen") : _localActionStatus;
         }
     }
 

@@ -3,7 +3,6 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Lorrevex.Application.Abstractions;
-using Lorrevex.Application.Services;
 using Lorrevex.Domain.Models;
 
 namespace Lorrevex.App.Services;
@@ -74,7 +73,6 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IDisposab
             }
         }
 
-        var echoCancellation = WindowsEchoCancellationPolicy.ShouldEnable(Environment.OSVersion.Version, microphoneDevice is not null);
         lock (_gate)
         {
             _system = microphoneOnly ? null : new CaptureSource(new WasapiLoopbackCapture(), this, isMicrophone: false);
@@ -95,10 +93,9 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IDisposab
             IsCapturing = true,
             StartedAtUtc = DateTimeOffset.UtcNow,
             RuntimeConfig = runtimeConfig,
-            IsEchoCancellationEnabled = echoCancellation,
-            EchoCancellationStatusText = echoCancellation
-                ? "Эхоподавление Windows включено."
-                : "Эхоподавление Windows недоступно.",
+            // Both captures are plain WASAPI streams: nothing asks Windows for its echo cancellation.
+            IsEchoCancellationEnabled = false,
+            EchoCancellationStatusText = "Эхоподавление Windows выключено.",
             ErrorText = errorText
         });
     }
