@@ -71,6 +71,26 @@ public sealed class ListeningJobTests
     }
 
     [Fact]
+    public async Task AContinuedSessionIsBilledForItsContinuedPart()
+    {
+        await using var harness = await LorrevexHarness.StartAsync();
+        harness.Server.Store.GrantSeconds(LorrevexHarness.DemoEmail, 600);
+        var provider = await harness.SignedInProviderAsync();
+        var orchestrator = provider.GetRequiredService<ISessionOrchestrator>();
+        var billing = provider.GetRequiredService<IBillingService>();
+
+        await orchestrator.StartAsync("Continued", "mic", LorrevexHarness.RuntimeConfig(translation: false));
+        await Task.Delay(1200);
+        await orchestrator.StopAsync();
+        var afterFirstPart = (await billing.GetSummaryAsync()).RemainingSeconds;
+        await orchestrator.StartAsync("Continued", "mic", LorrevexHarness.RuntimeConfig(translation: false), continueCurrentSession: true);
+        await Task.Delay(1200);
+        await orchestrator.StopAsync();
+
+        Assert.True((await billing.GetSummaryAsync()).RemainingSeconds < afterFirstPart);
+    }
+
+    [Fact]
     public async Task RecordingWritesAWavFileOfTheCapturedAudioAndCatalogsIt()
     {
         await using var harness = await LorrevexHarness.StartAsync();
@@ -109,7 +129,9 @@ public sealed class ListeningJobTests
         await crashed.DisposeAsync();
 
         var restarted = await harness.CreateProviderAsync();
-        await restarted.GetRequiredService<ISessionOrchestrator>().RecoverPendingSessionAsync();
+        var recovering = restarted.GetRequiredService<ISessionOrchestrator>();
+        await recovering.RecoverPendingSessionAsync();
+        Assert.Equal("Crashed", recovering.CurrentState.Session!.Title);
 
         var saved = await restarted.GetRequiredService<IMeetingSessionService>().GetAsync(sessionId);
         Assert.Equal(MeetingSessionStatus.Completed, saved.Status);

@@ -209,7 +209,7 @@ internal sealed class DesktopSessionOrchestrator : ISessionOrchestrator, IAsyncD
             await _draftPersistenceService.ClearAsync(cancellationToken);
             UpdateState(state => state with
             {
-                Session = session with { Revision = saved.Revision },
+                Session = saved,
                 Elapsed = TimeSpan.FromSeconds(draft.DurationSeconds),
                 StatusText = "Незавершённая сессия восстановлена и сохранена."
             });
@@ -368,7 +368,6 @@ internal sealed class DesktopSessionOrchestrator : ISessionOrchestrator, IAsyncD
         await SaveDraftAsync(CurrentState, cancellationToken);
         var now = DateTimeOffset.UtcNow;
         _billedUntilUtc = now;
-        _usageSliceIndex = 0;
         UpdateState(state => state with
         {
             IsBusy = false,
