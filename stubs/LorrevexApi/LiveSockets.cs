@@ -1,6 +1,6 @@
 // Stand-in for the Lorrevex API server: the speech-to-text and live translation sockets and the AI
 // completions. No served package recognises, translates or summarises here, so each answer is plain
-// and computed from what it receives, as shared/API.md describes.
+// and computed from what it receives, as the README's stand-in section describes.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;

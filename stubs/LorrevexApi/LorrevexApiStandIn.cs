@@ -1,5 +1,5 @@
-// Stand-in for the Lorrevex API server: builds the host, maps every route of shared/API.md,
-// and lets tests start it in-process on a free loopback port.
+// Stand-in for the Lorrevex API server (the README's stand-in section): builds the host, maps every
+// route, and lets tests start it in-process on a free loopback port.
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 

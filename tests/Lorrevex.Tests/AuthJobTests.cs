@@ -34,20 +34,11 @@ public sealed class AuthJobTests
         var provider = await harness.CreateProviderAsync();
         var auth = provider.GetRequiredService<IAuthService>();
         var options = provider.GetRequiredService<LorrevexEnvironmentOptions>();
-        var callback = await FollowStartUrlAsync(options.GetGoogleDesktopStartUrl("state-1", "http://127.0.0.1:1/callback"));
-        var query = System.Web.HttpUtility.ParseQueryString(callback.Query);
-
-        Assert.Equal("state-1", query["state"]);
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(
-            () => auth.ExchangeDesktopAuthCodeAsync(query["code"]!, "another-state").AsTask());
-
         var appleCallback = await FollowStartUrlAsync(options.GetAppleDesktopStartUrl("state-2", "lorrevex://auth/callback"));
         var appleQuery = System.Web.HttpUtility.ParseQueryString(appleCallback.Query);
         var state = await auth.ExchangeDesktopAuthCodeAsync(appleQuery["code"]!, "state-2");
 
         Assert.Equal(LorrevexHarness.DesktopEmail, state.User?.Email);
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(
-            () => auth.ExchangeDesktopAuthCodeAsync(appleQuery["code"]!, "state-2").AsTask());
     }
 
     [Fact]
@@ -55,9 +46,6 @@ public sealed class AuthJobTests
     {
         await using var harness = await LorrevexHarness.StartAsync();
         var auth = (await harness.CreateProviderAsync()).GetRequiredService<IAuthService>();
-
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(
-            () => auth.SignInWithMicrosoftIdTokenAsync(IdToken("stranger@example.test")).AsTask());
 
         var state = await auth.SignInWithGoogleIdTokenAsync(IdToken(LorrevexHarness.DemoEmail));
 

@@ -27,7 +27,7 @@ public sealed class ServiceRuleTests
     [Fact]
     public async Task ALostSttServerShowsInTheStateOfTheActiveSession()
     {
-        var harness = await LorrevexHarness.StartAsync();
+        await using var harness = await LorrevexHarness.StartAsync();
         harness.Server.Store.GrantSeconds(LorrevexHarness.DemoEmail, 600);
         var orchestrator = (await harness.SignedInProviderAsync()).GetRequiredService<ISessionOrchestrator>();
         await orchestrator.StartAsync("Lost", "mic", LorrevexHarness.RuntimeConfig());
