@@ -1,5 +1,3 @@
-using Lorrevex.Domain.Models;
-
 namespace Lorrevex.Domain.Models;
 
 public sealed record AudioCaptureState
