@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Lorrevex.Domain.Models;
 
 namespace Lorrevex.Application.Abstractions;
