@@ -37,7 +37,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IBillingService, ApiBillingService>();
         services.AddSingleton<IMeetingSessionService, ApiMeetingSessionService>();
         services.AddSingleton<IDraftPersistenceService, SqliteDraftPersistenceService>();
-        services.AddSingleton<IAudioCaptureService, SpikeAudioCaptureService>();
+        services.AddSingleton<IAudioCaptureService, SilentAudioCaptureService>();
         services.AddSingleton<ILocalAudioRecordingService, WavLocalAudioRecordingService>();
         services.AddSingleton<ILocalRecordingCatalog, SqliteLocalRecordingCatalog>();
         services.AddSingleton<IAiDraftService, ApiAiDraftService>();
@@ -75,7 +75,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IBillingService, ApiBillingService>();
         services.AddSingleton<IMeetingSessionService, ApiMeetingSessionService>();
         services.AddSingleton<IDraftPersistenceService, SqliteDraftPersistenceService>();
-        services.AddSingleton<IAudioCaptureService, SpikeAudioCaptureService>();
+        services.AddSingleton<IAudioCaptureService, SilentAudioCaptureService>();
         services.AddSingleton<ILocalAudioRecordingService, WavLocalAudioRecordingService>();
         services.AddSingleton<ILocalRecordingCatalog, SqliteLocalRecordingCatalog>();
         services.AddSingleton<IAiDraftService, ApiAiDraftService>();

@@ -3,7 +3,7 @@ using Lorrevex.Domain.Models;
 
 namespace Lorrevex.Infrastructure.Services;
 
-internal sealed class SpikeAudioCaptureService : IAudioCaptureService
+internal sealed class SilentAudioCaptureService : IAudioCaptureService
 {
     private static readonly TimeSpan ChunkDuration = TimeSpan.FromMilliseconds(250);
     private static readonly byte[] SilenceChunk = new byte[16000 / 1000 * 250 * 2];
