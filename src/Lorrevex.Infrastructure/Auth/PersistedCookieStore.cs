@@ -159,13 +159,12 @@ internal sealed class PersistedCookieStore
             "/v1/auth/session/refresh"
         };
 
-        var extractedCookies = candidatePaths
+        return candidatePaths
             .SelectMany(path => cookies.GetCookies(new Uri(apiOrigin, path)).Cast<Cookie>())
             .Where(cookie => !cookie.Expired && !string.IsNullOrWhiteSpace(cookie.Name))
             .GroupBy(cookie => $"{cookie.Name}\n{cookie.Domain}\n{cookie.Path}", StringComparer.OrdinalIgnoreCase)
             .Select(group => group.First())
             .ToArray();
-        return extractedCookies;
     }
 
     private static void WriteAllTextAtomically(string path, string content)

@@ -69,12 +69,9 @@ internal sealed class ApiBillingService : IBillingService
             throw new InvalidOperationException("Billing API returned no usage result.");
         }
 
-        var acceptedEvents = response.AcceptedEvents;
-        var duplicateEvents = response.DuplicateEvents;
         var rejectedEvents = response.RejectedEvents
             .Select(item => new BillingRejectedUsageEvent(item.EventId, item.Reason ?? "Usage event was rejected."))
             .ToArray();
-        var serverTime = response.ServerTime;
         var subscription = new BillingSubscriptionSummary(
             response.Subscription?.Status ?? "unknown",
             response.Subscription?.PlanName ?? "unknown");
@@ -83,10 +80,10 @@ internal sealed class ApiBillingService : IBillingService
             response.Usage?.CanUseTranscription ?? false);
 
         return new BillingUsageEventsResult(
-            acceptedEvents,
-            duplicateEvents,
+            response.AcceptedEvents,
+            response.DuplicateEvents,
             rejectedEvents,
-            serverTime,
+            response.ServerTime,
             subscription,
             usage);
     }
