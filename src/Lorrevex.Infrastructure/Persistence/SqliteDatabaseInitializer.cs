@@ -51,7 +51,7 @@ public sealed class SqliteDatabaseInitializer : IDatabaseInitializer
         await command.ExecuteNonQueryAsync(cancellationToken);
 
         _logger.LogInformation(
-            "SQLite foundation database initialized at {DatabasePath}.",
+            "SQLite database initialized at {DatabasePath}.",
             _options.DatabasePath);
     }
 }

@@ -5,14 +5,14 @@ using Lorrevex.Domain.Models;
 
 namespace Lorrevex.Infrastructure.Services;
 
-internal sealed class FoundationBillingService : IBillingService
+internal sealed class PlaceholderBillingService : IBillingService
 {
     public ValueTask<BillingSummary> GetSummaryAsync(CancellationToken cancellationToken = default)
         => ValueTask.FromResult(new BillingSummary
         {
             CanUseTranscription = false,
             RemainingSeconds = 0,
-            PlanName = "foundation-placeholder"
+            PlanName = "placeholder"
         });
 
     public Task<BillingUsageEventsResult> RecordUsageEventsAsync(
@@ -23,11 +23,11 @@ internal sealed class FoundationBillingService : IBillingService
             DuplicateEvents: 0,
             RejectedEvents: [],
             ServerTime: DateTimeOffset.UtcNow,
-            Subscription: new BillingSubscriptionSummary("active", "foundation-placeholder"),
+            Subscription: new BillingSubscriptionSummary("active", "placeholder"),
             Usage: new BillingUsageSummary(0, false)));
 }
 
-internal sealed class FoundationMeetingSessionService : IMeetingSessionService
+internal sealed class PlaceholderMeetingSessionService : IMeetingSessionService
 {
     public ValueTask<MeetingSession> StartAsync(
         string workspaceId,
@@ -68,7 +68,7 @@ internal sealed class FoundationMeetingSessionService : IMeetingSessionService
         => ValueTask.CompletedTask;
 }
 
-internal sealed class FoundationDraftPersistenceService : IDraftPersistenceService
+internal sealed class PlaceholderDraftPersistenceService : IDraftPersistenceService
 {
     public ValueTask<SessionDraft?> LoadAsync(CancellationToken cancellationToken = default)
         => ValueTask.FromResult<SessionDraft?>(null);
@@ -80,7 +80,7 @@ internal sealed class FoundationDraftPersistenceService : IDraftPersistenceServi
         => ValueTask.CompletedTask;
 }
 
-internal sealed class FoundationAudioCaptureService : IAudioCaptureService
+internal sealed class PlaceholderAudioCaptureService : IAudioCaptureService
 {
     public event EventHandler<AudioCaptureState>? StateChanged;
     public event EventHandler<AudioChunk>? AudioChunkCaptured;
@@ -103,22 +103,22 @@ internal sealed class FoundationAudioCaptureService : IAudioCaptureService
     }
 }
 
-internal sealed class FoundationAiDraftService : IAiDraftService
+internal sealed class PlaceholderAiDraftService : IAiDraftService
 {
     public Task<string> GenerateSummaryAsync(
         MeetingSession session,
         SummaryGenerationContext context,
         CancellationToken cancellationToken = default)
-        => Task.FromResult("This service is a stage-1 foundation placeholder. Runtime behavior will be implemented in later milestones.");
+        => Task.FromResult("This service is a placeholder.");
 
     public ValueTask<string> GenerateProtocolAsync(MeetingSession session, CancellationToken cancellationToken = default)
-        => ValueTask.FromResult("This service is a stage-1 foundation placeholder. Runtime behavior will be implemented in later milestones.");
+        => ValueTask.FromResult("This service is a placeholder.");
 
     public ValueTask<string> GenerateSuggestedAnswerAsync(MeetingSession session, CancellationToken cancellationToken = default)
-        => ValueTask.FromResult("This service is a stage-1 foundation placeholder. Runtime behavior will be implemented in later milestones.");
+        => ValueTask.FromResult("This service is a placeholder.");
 }
 
-internal sealed class FoundationSessionOrchestrator : ISessionOrchestrator
+internal sealed class PlaceholderSessionOrchestrator : ISessionOrchestrator
 {
     public event EventHandler<SessionOrchestratorState>? StateChanged;
     public SessionOrchestratorState CurrentState { get; private set; } = new();
