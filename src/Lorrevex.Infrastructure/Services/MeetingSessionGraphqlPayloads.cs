@@ -1,7 +1,3 @@
-#nullable enable
-#pragma warning disable CS0169, CS0414, CS0649
-
-using System.Collections.Generic;
 using System.Text.Json;
 
 namespace Lorrevex.Infrastructure.Services;
