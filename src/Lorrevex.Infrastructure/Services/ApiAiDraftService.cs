@@ -95,7 +95,7 @@ internal sealed class ApiAiDraftService : IAiDraftService
 
     private static string BuildSystemPrompt(MeetingSession session)
     {
-        string techLanguage = session.InputLanguage.ToLowerInvariant() switch
+        string inputLanguageName = session.InputLanguage.ToLowerInvariant() switch
         {
             "ru" => "Russian",
             "de" => "German",
@@ -107,10 +107,10 @@ internal sealed class ApiAiDraftService : IAiDraftService
         if (!string.Equals(session.InputLanguage, "ru", StringComparison.OrdinalIgnoreCase)
             && string.Equals(session.TranslationLanguage, "ru", StringComparison.OrdinalIgnoreCase))
         {
-            return "You summarize meeting transcripts. Return two sections: first 8-12 concise fact-only bullet points in " + techLanguage + ", then the same summary in Russian. Do not invent facts.";
+            return "You summarize meeting transcripts. Return two sections: first 8-12 concise fact-only bullet points in " + inputLanguageName + ", then the same summary in Russian. Do not invent facts.";
         }
 
-        return "You summarize meeting transcripts. Return 8-12 concise fact-only bullet points in " + techLanguage + ". Do not invent facts, and do not add headings.";
+        return "You summarize meeting transcripts. Return 8-12 concise fact-only bullet points in " + inputLanguageName + ". Do not invent facts, and do not add headings.";
     }
 
     private sealed record ChatCompletionRequest
