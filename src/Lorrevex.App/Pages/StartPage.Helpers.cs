@@ -254,7 +254,7 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
     private static SessionRuntimeConfig NormalizeRuntimeConfig(SessionRuntimeConfig runtimeConfig)
     {
-        var inputLanguage = NormalizeLanguageCode(runtimeConfig.InputLanguage, "ru");
+        var inputLanguage = NormalizeLanguageCode(runtimeConfig.InputLanguage, DefaultInputLanguage);
         var translationEnabled = runtimeConfig.TranslationEnabled
             && IsSupportedLanguage(runtimeConfig.TranslationLanguage)
             && !string.Equals(inputLanguage, NormalizeLanguageCode(runtimeConfig.TranslationLanguage, string.Empty), StringComparison.OrdinalIgnoreCase);
@@ -272,8 +272,8 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
     private SessionRuntimeConfig CreateDefaultRuntimeConfig()
     {
-        var inputLanguage = NormalizeLanguageCode(_settingsService.CurrentRecognitionLanguage, "ru");
-        var translationLanguage = string.Equals(inputLanguage, "ru", StringComparison.OrdinalIgnoreCase) ? "en" : "ru";
+        var inputLanguage = NormalizeLanguageCode(_settingsService.CurrentRecognitionLanguage, DefaultInputLanguage);
+        var translationLanguage = string.Equals(inputLanguage, "ru", StringComparison.OrdinalIgnoreCase) ? "en" : DefaultTranslationLanguage;
         return new SessionRuntimeConfig
         {
             Client = "windows",
@@ -316,7 +316,7 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
     private void RebuildTranslationLanguageOptions()
     {
-        var inputLanguage = NormalizeLanguageCode(_pendingRuntimeConfig.InputLanguage, "ru");
+        var inputLanguage = NormalizeLanguageCode(_pendingRuntimeConfig.InputLanguage, DefaultInputLanguage);
         var selectedLanguage = _pendingRuntimeConfig.TranslationEnabled
             ? NormalizeLanguageCode(_pendingRuntimeConfig.TranslationLanguage, string.Empty)
             : string.Empty;
@@ -371,7 +371,7 @@ public sealed partial class StartPage : Page, INotifyPropertyChanged
 
     private static string ResolveTranslationLanguage(string inputLanguage, string translationLanguage)
     {
-        var normalizedInput = NormalizeLanguageCode(inputLanguage, "ru");
+        var normalizedInput = NormalizeLanguageCode(inputLanguage, DefaultInputLanguage);
         var normalizedTranslation = NormalizeLanguageCode(translationLanguage, string.Empty);
         if (!string.IsNullOrWhiteSpace(normalizedTranslation)
             && !string.Equals(normalizedInput, normalizedTranslation, StringComparison.OrdinalIgnoreCase))
