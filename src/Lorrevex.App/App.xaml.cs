@@ -196,7 +196,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         }
 
         using var document = JsonDocument.Parse(File.ReadAllText(path));
-        if (!document.RootElement.TryGetProperty("LorrevexEnvironment", out var environment))
+        if (!document.RootElement.TryGetProperty(LorrevexEnvironmentOptions.SectionName, out var environment))
         {
             return;
         }
