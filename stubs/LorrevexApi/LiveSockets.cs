@@ -3,6 +3,7 @@
 // and computed from what it receives, as the README's stand-in section describes.
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -188,6 +189,9 @@ internal static class LiveSockets
     private static object Translation(int revision, int sourceSeq, string language, string text, bool isFinal)
         => new { type = "translation", revision, sourceSeq, language, text = $"[{language}] {text}", isFinal };
 
+    /// <summary>Non-ASCII text goes out as plain UTF-8, as a real server writes it.</summary>
+    private static readonly JsonSerializerOptions Utf8Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
     private static Task SendAsync(WebSocket socket, object message, CancellationToken cancellationToken)
-        => socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, cancellationToken);
+        => socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message, Utf8Json), WebSocketMessageType.Text, true, cancellationToken);
 }

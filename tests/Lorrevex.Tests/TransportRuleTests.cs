@@ -81,6 +81,7 @@ public sealed class TransportRuleTests
         Assert.Equal(AppEnvironment.Local, EnvironmentProfileResolver.Resolve(name => name == "SOLNOVIA_APP_PROFILE" ? "Local" : null));
         Assert.Equal(AppEnvironment.Dev, EnvironmentProfileResolver.Resolve(name => name == "DOTNET_ENVIRONMENT" ? "development" : null));
         Assert.Equal(AppEnvironment.Prod, EnvironmentProfileResolver.Resolve(_ => null));
+        Assert.Equal(AppEnvironment.Dev, EnvironmentProfileResolver.Resolve(_ => null, isDebuggerAttached: true));
         Assert.Throws<InvalidOperationException>(() => EnvironmentProfileResolver.Parse("staging"));
 
         Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1_900_000_000), JsonWebTokenParser.TryGetExpirationUtc("e30.eyJleHAiOjE5MDAwMDAwMDB9.sig"));
@@ -99,5 +100,28 @@ public sealed class TransportRuleTests
 
         var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => session.Completion);
         Assert.Equal("Ошибка распознавания речи: Аудио должно быть в формате PCM16.", failure.Message);
+    }
+
+    [Fact]
+    public async Task LiveSocketsKeepSplitCharactersWholeAndCloseWithAHandshake()
+    {
+        await using var harness = await LorrevexHarness.StartAsync();
+        var provider = await harness.SignedInProviderAsync();
+        var stt = await provider.GetRequiredService<ISttStreamingService>()
+            .OpenSessionAsync(_ => ValueTask.CompletedTask, LorrevexHarness.RuntimeConfig());
+        string? translated = null;
+        var translation = await provider.GetRequiredService<ITranslationStreamingService>().OpenSessionAsync(
+            "workspace", "session", LorrevexHarness.RuntimeConfig(),
+            update => { if (update.IsFinal) translated = update.Text; return ValueTask.CompletedTask; });
+        var longTurn = string.Concat(Enumerable.Repeat("я ", 40_000)).Trim();
+
+        await translation.SendTurnAsync(new TranscriptTurn { Sequence = 1, Text = longTurn, IsFinal = true });
+        await LorrevexHarness.WaitUntilAsync(() => translated is not null);
+        Assert.Equal("[ru] " + longTurn, translated);
+
+        await stt.CloseAsync();
+        await translation.CloseAsync();
+        await stt.Completion;
+        await translation.Completion;
     }
 }

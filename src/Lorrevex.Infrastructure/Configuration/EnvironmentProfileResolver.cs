@@ -31,7 +31,7 @@ public sealed class EnvironmentProfileResolver : IEnvironmentProfileResolver
             return Parse(raw);
         }
 
-        return AppEnvironment.Prod;
+        return isDebuggerAttached ? AppEnvironment.Dev : AppEnvironment.Prod;
     }
 
     public static AppEnvironment Parse(string rawProfile)

@@ -156,6 +156,7 @@ internal sealed class NativeAuthService : IAuthService, IDisposable
         [JsonPropertyName("title")]
         public string? Title { get; init; }
 
+        [JsonIgnore]
         public string? Message => FirstNonEmpty(ErrorDescription, MessageValue, Detail, Error, Title, Code);
 
         private static string? FirstNonEmpty(params string?[] values)
@@ -647,7 +648,15 @@ internal sealed class NativeAuthService : IAuthService, IDisposable
     {
         ArgumentNullException.ThrowIfNull(requestFactory);
 
-        EnsureCookiesLoaded();
+        await _gate.WaitAsync(cancellationToken);
+        try
+        {
+            EnsureCookiesLoaded();
+        }
+        finally
+        {
+            _gate.Release();
+        }
 
         if (_state.RequiresRefreshWithin(PreemptiveRefreshWindow, DateTimeOffset.UtcNow))
         {

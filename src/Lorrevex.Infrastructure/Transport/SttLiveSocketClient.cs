@@ -258,6 +258,7 @@ internal sealed class SttLiveSocketClient : ISttStreamingService
         public async ValueTask DisposeAsync()
         {
             _receiveLoopCancellation.Cancel();
+            _socket.Abort();
             try
             {
                 await _receiveLoop.ConfigureAwait(false);
@@ -276,12 +277,14 @@ internal sealed class SttLiveSocketClient : ISttStreamingService
         {
             var buffer = new byte[16 * 1024];
             var builder = new StringBuilder();
+            var decoder = Encoding.UTF8.GetDecoder();
+            var characters = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
             while (!cancellationToken.IsCancellationRequested)
             {
                 var result = await _socket.ReceiveAsync(
                     new ArraySegment<byte>(buffer),
-                    cancellationToken);
+                    CancellationToken.None);
 
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
@@ -298,7 +301,7 @@ internal sealed class SttLiveSocketClient : ISttStreamingService
                     continue;
                 }
 
-                builder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                builder.Append(characters, 0, decoder.GetChars(buffer, 0, result.Count, characters, 0, result.EndOfMessage));
                 if (!result.EndOfMessage)
                 {
                     continue;

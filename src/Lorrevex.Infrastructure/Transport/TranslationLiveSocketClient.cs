@@ -214,6 +214,7 @@ internal sealed class TranslationLiveSocketClient : ITranslationStreamingService
         public async ValueTask DisposeAsync()
         {
             _receiveLoopCancellation.Cancel();
+            _socket.Abort();
             try
             {
                 await _receiveLoop.ConfigureAwait(false);
@@ -232,10 +233,12 @@ internal sealed class TranslationLiveSocketClient : ITranslationStreamingService
         {
             var buffer = new byte[16 * 1024];
             var builder = new StringBuilder();
+            var decoder = Encoding.UTF8.GetDecoder();
+            var characters = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                var result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken);
+                var result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     if (cancellationToken.IsCancellationRequested)
@@ -252,7 +255,7 @@ internal sealed class TranslationLiveSocketClient : ITranslationStreamingService
                     continue;
                 }
 
-                builder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                builder.Append(characters, 0, decoder.GetChars(buffer, 0, result.Count, characters, 0, result.EndOfMessage));
                 if (!result.EndOfMessage)
                 {
                     continue;
