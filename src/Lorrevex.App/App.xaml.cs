@@ -60,7 +60,7 @@ public partial class App : Microsoft.UI.Xaml.Application
             MainWindowInstance = Services.GetRequiredService<MainWindow>();
             StartupTrace.Write("MainWindow resolved. Activating window.");
             MainWindowInstance.Activate();
-            Services.GetRequiredService<MiniWindowService>().InitializeAsync();
+            await Services.GetRequiredService<MiniWindowService>().InitializeAsync();
             Services.GetRequiredService<ProtocolActivationService>().Start(HandleActivationAsync);
             if (_initialActivationUri is not null)
             {

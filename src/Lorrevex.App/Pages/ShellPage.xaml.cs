@@ -298,7 +298,15 @@ public sealed partial class ShellPage : Page
 
         _pendingSessionRecoveryStarted = true;
         var sessionOrchestrator = _serviceProvider.GetRequiredService<Application.Abstractions.ISessionOrchestrator>();
-        await sessionOrchestrator.RecoverPendingSessionAsync();
+        try
+        {
+            await sessionOrchestrator.RecoverPendingSessionAsync();
+        }
+        catch (Exception ex)
+        {
+            _pendingSessionRecoveryStarted = false;
+            StartupTrace.Write($"Pending session recovery failed: {ex}");
+        }
     }
 
     private void NavigateForCurrentAuthState(bool force = false)

@@ -188,9 +188,15 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IDisposab
             if (source.IsMicrophone && _microphone == source)
             {
                 _microphone = null;
+                source.Dispose();
             }
 
             systemStillCapturing = _system is not null && _system != source;
+        }
+
+        if (!(source.IsMicrophone && systemStillCapturing))
+        {
+            _mixLoopCancellation?.Cancel();
         }
 
         UpdateState(CurrentState with

@@ -55,6 +55,7 @@ internal sealed class WindowsMeetingAudioScanner
         out MeetingApp app,
         out string appName)
     {
+        process = null;
         try
         {
             process = Process.GetProcessById(processId);
@@ -68,6 +69,7 @@ internal sealed class WindowsMeetingAudioScanner
         catch
         {
             // The session process may have exited between enumeration and lookup.
+            process?.Dispose();
         }
 
         process = null;
